@@ -214,8 +214,7 @@ namespace _3DRoomSafeLogin
                     // writes both changes together.
                     TrySetProperty(item, "updatedDate", DateTime.Now);
                     TrySetProperty(item, "isDeleted", true);
-                    Update(item);
-                    return true;
+                    return Update(item);
                 }
                 else
                 {
