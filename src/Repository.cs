@@ -29,7 +29,7 @@ namespace _3DRoomSafeLogin
         public static T Get(string id, bool checkDelete = true)
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             tempList.Add(Query.EQ("_id", ObjectId.Parse(id)));
             // When checkDelete is true, only documents with isDeleted stored as false match. A
             // document with no isDeleted field is also excluded.
@@ -45,7 +45,7 @@ namespace _3DRoomSafeLogin
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
 
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             if (checkDelete)
             {
                 tempList.Add(Query.EQ("isDeleted", false));
@@ -62,7 +62,7 @@ namespace _3DRoomSafeLogin
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
 
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             if (checkDelete)
             {
                 tempList.Add(Query.EQ("isDeleted", false));
@@ -80,7 +80,7 @@ namespace _3DRoomSafeLogin
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
 
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             if (checkDelete)
             {
                 tempList.Add(Query.EQ("isDeleted", false));
@@ -100,7 +100,7 @@ namespace _3DRoomSafeLogin
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
 
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             tempList.Add(Query.EQ(key, value));
             if (checkDelete)
                 tempList.Add(Query.EQ("isDeleted", false));
@@ -111,7 +111,7 @@ namespace _3DRoomSafeLogin
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
 
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             tempList.Add(Query.EQ(key, value));
             if (checkDelete)
                 tempList.Add(Query.EQ("isDeleted", false));
@@ -123,7 +123,7 @@ namespace _3DRoomSafeLogin
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
 
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             tempList.Add(Query.EQ(key, value));
             if (checkDelete)
                 tempList.Add(Query.EQ("isDeleted", false));
@@ -138,7 +138,7 @@ namespace _3DRoomSafeLogin
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
 
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             foreach (KeyValuePair<string, dynamic> iq in itemList)
                 tempList.Add(Query.EQ(iq.Key, iq.Value));
 
@@ -152,7 +152,7 @@ namespace _3DRoomSafeLogin
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
 
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             foreach (KeyValuePair<string, dynamic> iq in itemList)
                 tempList.Add(Query.EQ(iq.Key, iq.Value));
 
@@ -173,7 +173,7 @@ namespace _3DRoomSafeLogin
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
 
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             foreach (KeyValuePair<string, dynamic> iq in itemList)
                 tempList.Add(Query.EQ(iq.Key, BsonRegularExpression.Create(new Regex(iq.Value))));
 
@@ -189,7 +189,7 @@ namespace _3DRoomSafeLogin
         {
             MongoCollection<T> col = Mongo.Instance.GetCollection<T>();
 
-            List<IMongoQuery> tempList = new IMongoQuery[] { }.ToList<IMongoQuery>();
+            List<IMongoQuery> tempList = new List<IMongoQuery>();
             foreach (KeyValuePair<string, dynamic> iq in itemList)
                 tempList.Add(Query.EQ(iq.Key, iq.Value));
 
