@@ -14,13 +14,11 @@ namespace _3DRoomSafeLogin
     {
         public static T Insert(T item)
         {
-            T ret = Mongo.Instance.Insert<T>(item);
-            return ret;
+            return Mongo.Instance.Insert<T>(item);
         }
         public static bool Update(T item)
         {
-            bool ret = Mongo.Instance.UpdateEntity<T>(item);
-            return ret;
+            return Mongo.Instance.UpdateEntity<T>(item);
         }
         /// <summary>
         /// ObjectId.Parse throws on any id that is not a valid ObjectId string, so malformed ids
